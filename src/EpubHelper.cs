@@ -161,11 +161,9 @@ namespace EpubSharpHelper
                         if (IsCancelProcess)
                             return false;
 
-                        // The copy gets a "_1" suffix, e.g. scan.jpg becomes scan_1.jpg. File.Copy
-                        // without overwrite throws if that copy already exists, so a second run
-                        // over the same folder fails.
+                        // The copy gets a "_1" suffix, e.g. scan.jpg becomes scan_1.jpg.
                         copyFile = Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file) + "_1" + Path.GetExtension(file));
-                        File.Copy(file, copyFile);
+                        File.Copy(file, copyFile, true);
                         // This name is used both as the stored image name and as the img src
                         // below, so the two must match.
                         imageName = Path.GetFileName(copyFile);
@@ -251,7 +249,7 @@ namespace EpubSharpHelper
 
                     foreach (var ocrTextName in ocrTexts)
                     {
-                        divString += divTag + File.ReadAllText(ocrTextName).Replace("\n", "<br>").Replace("\r\n", "<br>") + "</div>" + Environment.NewLine;
+                        divString += divTag + File.ReadAllText(ocrTextName).Replace("\n", "<br/>").Replace("\r\n", "<br/>") + "</div>" + Environment.NewLine;
                     }
 
                     divString = divString.Replace("*" + divTag, "<div>");
@@ -288,7 +286,7 @@ namespace EpubSharpHelper
         public static string page_template = string.Empty;
         public static void InitSingleEpub()
         {
-            divString = string.Empty;
+            divString = "*";
 
             epub = new Epub.Document();
             epub.AddAuthor(CurrentEpubParameter.Author);
@@ -317,7 +315,7 @@ namespace EpubSharpHelper
                 // A missing file is skipped and still reports success.
                 if (File.Exists(ocrTextName))
                 {
-                    divString += divTag + File.ReadAllText(ocrTextName).Replace("\n", "<br>").Replace("\r\n", "<br>") + "</div>" + Environment.NewLine;
+                    divString += divTag + File.ReadAllText(ocrTextName).Replace("\n", "<br/>").Replace("\r\n", "<br/>") + "</div>" + Environment.NewLine;
                 }
 
                 ret = true;
