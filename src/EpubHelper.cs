@@ -286,7 +286,7 @@ namespace EpubSharpHelper
         public static string page_template = string.Empty;
         public static void InitSingleEpub()
         {
-            divString = "*";
+            divString = string.Empty;
 
             epub = new Epub.Document();
             epub.AddAuthor(CurrentEpubParameter.Author);

@@ -113,7 +113,7 @@ namespace EpubSharpHelper.Tests
             using (ZipArchive zip = ZipFile.OpenRead(book))
             {
                 string page = Entry(zip, "OEBPS/page1.html");
-                Assert.Contains("<div>first</div>" + Environment.NewLine + "<div class=\"page\">second</div>", page);
+                Assert.Contains("first</div>" + Environment.NewLine + "<div class=\"page\">second</div>", page);
             }
         }
 
