@@ -11,9 +11,14 @@ using Xunit;
 
 namespace EpubSharpHelper.Tests
 {
-    public class EpubHelperTests
+    public class EpubHelperTests : IDisposable
     {
         private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
 
         private string Book(string name)
         {
