@@ -87,6 +87,7 @@ namespace EpubSharpHelper
             if (istream !=null)
             {
                 istream.Read(inBytes,0,(int)istream .Length);
+                istream.Close();
 
                 templateStr = Encoding.UTF8.GetString(inBytes);
             }
@@ -176,7 +177,7 @@ namespace EpubSharpHelper
                         // format.
                         bitmap.Save(strm, extension);
 
-                        epub.AddImageData(imageName, strm.GetBuffer());
+                        epub.AddImageData(imageName, strm.ToArray());
                         divString += divTag + "<img src=\"" + imageName + "\" alt=\"\"/></div>" + Environment.NewLine;
 
                         // A callback must be set before this runs. Both arguments are the
@@ -249,7 +250,7 @@ namespace EpubSharpHelper
 
                     foreach (var ocrTextName in ocrTexts)
                     {
-                        divString += divTag + File.ReadAllText(ocrTextName).Replace("\n", "<br/>").Replace("\r\n", "<br/>") + "</div>" + Environment.NewLine;
+                        divString += divTag + System.Security.SecurityElement.Escape(File.ReadAllText(ocrTextName)).Replace("\n", "<br/>").Replace("\r\n", "<br/>") + "</div>" + Environment.NewLine;
                     }
 
                     divString = divString.Replace("*" + divTag, "<div>");
@@ -286,7 +287,7 @@ namespace EpubSharpHelper
         public static string page_template = string.Empty;
         public static void InitSingleEpub()
         {
-            divString = string.Empty;
+            divString = "*";
 
             epub = new Epub.Document();
             epub.AddAuthor(CurrentEpubParameter.Author);
@@ -315,7 +316,7 @@ namespace EpubSharpHelper
                 // A missing file is skipped and still reports success.
                 if (File.Exists(ocrTextName))
                 {
-                    divString += divTag + File.ReadAllText(ocrTextName).Replace("\n", "<br/>").Replace("\r\n", "<br/>") + "</div>" + Environment.NewLine;
+                    divString += divTag + System.Security.SecurityElement.Escape(File.ReadAllText(ocrTextName)).Replace("\n", "<br/>").Replace("\r\n", "<br/>") + "</div>" + Environment.NewLine;
                 }
 
                 ret = true;

@@ -52,14 +52,14 @@ namespace EpubSharpHelper.Tests
         {
             string book = Book("text.epub");
             EpubHelper.CurrentEpubParameter.Language = "fr";
-            List<string> texts = new List<string> { WriteText("a.txt", "one\ntwo"), WriteText("b.txt", "three\nfour") };
+            List<string> texts = new List<string> { WriteText("a.txt", "Q&A <one>\ntwo"), WriteText("b.txt", "three\nfour") };
 
             Assert.True(EpubHelper.CreateEpubFromText(texts));
 
             using (ZipArchive zip = ZipFile.OpenRead(book))
             {
                 string page = Entry(zip, "OEBPS/page1.html");
-                Assert.Contains("<div>one<br/>two</div>", page);
+                Assert.Contains("<div>Q&amp;A &lt;one&gt;<br/>two</div>", page);
                 Assert.Contains("<div class=\"page\">three<br/>four</div>", page);
                 Assert.Contains("page-break-before", Entry(zip, "OEBPS/style.css"));
                 string opf = Entry(zip, "OEBPS/content.opf");
@@ -77,7 +77,7 @@ namespace EpubSharpHelper.Tests
             List<string> calls = new List<string>();
             EpubHelper.SetProcessProgressCallBack((pos, page) => { calls.Add(pos + "," + page); return true; });
 
-            Assert.True(EpubHelper.CreateEpubFromImages(images, ImageFormat.Jpeg));
+            Assert.True(EpubHelper.CreateEpubFromImages(images, ImageFormat.Gif));
 
             Assert.Equal(new[] { "0,0", "1,1" }, calls);
             using (ZipArchive zip = ZipFile.OpenRead(book))
@@ -89,12 +89,14 @@ namespace EpubSharpHelper.Tests
                 foreach (string name in new[] { "a", "b" })
                 {
                     using (Image source = Image.FromFile(Path.Combine(folder, name + ".png")))
-                    using (Stream stream = new MemoryStream())
+                    using (MemoryStream stream = new MemoryStream())
                     {
                         zip.GetEntry("OEBPS/" + name + "_1.png").Open().CopyTo(stream);
+                        // A GIF ends with its trailer byte, 0x3B, and nothing after it.
+                        Assert.Equal(0x3B, stream.ToArray()[^1]);
                         using (Image stored = Image.FromStream(stream))
                         {
-                            Assert.Equal(ImageFormat.Jpeg, stored.RawFormat);
+                            Assert.Equal(ImageFormat.Gif, stored.RawFormat);
                             Assert.Equal(source.Size, stored.Size);
                         }
                     }
