@@ -65,13 +65,13 @@ namespace EpubSharpHelper
 
             //从资源中获取object
 
-            Assembly This = Assembly.GetExecutingAssembly();
+            Assembly assembly = Assembly.GetExecutingAssembly();
 
             // Embedded resources are looked up as namespace plus file name, e.g.
             // "EpubSharpHelper.style.css", so they must sit at the project root.
             string name =Namespace+"."+fileName;
 
-            Stream stream = This.GetManifestResourceStream(name);
+            Stream stream = assembly.GetManifestResourceStream(name);
 
             return stream;
         }
