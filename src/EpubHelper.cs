@@ -140,7 +140,7 @@ namespace EpubSharpHelper
 
                 // The whole book goes into one XHTML file, page1.html, under a single navigation
                 // entry.
-                NavPoint point = epub.AddNavPoint("EpubBook", fileName, currentNavPage);
+                epub.AddNavPoint("EpubBook", fileName, currentNavPage);
 
                 if (images.Count > 0)
                 {
@@ -242,7 +242,7 @@ namespace EpubSharpHelper
 
                 string fileName = string.Format("page{0}.html", (currentNavPage));
 
-                NavPoint point = epub.AddNavPoint("EpubBook", fileName, currentNavPage);
+                epub.AddNavPoint("EpubBook", fileName, currentNavPage);
 
                 if (ocrTexts.Count > 0)
                 {
@@ -347,7 +347,7 @@ namespace EpubSharpHelper
                 divString = divString.Replace("*" + divTag, "<div>");
                 string obj_template = page_template.Replace("%%CONTENT%%", divString);
 
-                NavPoint point = epub.AddNavPoint("EpubBook", fileName, currentNavPage);
+                epub.AddNavPoint("EpubBook", fileName, currentNavPage);
                 epub.AddXhtmlData(fileName, obj_template);
 
                 if (IsCancelProcess)
